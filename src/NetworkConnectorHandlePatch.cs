@@ -108,6 +108,55 @@ namespace PeakPathfinder
         }
     }
 
+    internal static class VoiceTransportConstructorPatch
+    {
+        /// <summary>
+        /// Rewrites the voice transport's ConnectionProtocol argument to WebSocketSecure before the
+        /// constructor builds its peer.
+        /// </summary>
+        public static void Prefix(System.Reflection.MethodBase __originalMethod, object[] __args)
+        {
+            PhotonHybridSetter.TryForceVoiceConstructorProtocol(__originalMethod, __args);
+        }
+    }
+
+    internal static class VoiceConnectionSettingsPatch
+    {
+        public static void Prefix(object __instance, object[] __args)
+        {
+            PhotonHybridSetter.TryPrepareVoiceConnectionSettings(__instance, __args);
+        }
+    }
+
+    internal static class ClientConnectUsingSettingsPatch
+    {
+        /// <summary>
+        /// A voice client is moved to WSS/443 for this call only; the main client gets the selected
+        /// mode's transport on its settings argument and on itself.
+        /// </summary>
+        public static void Prefix(object __instance, object[] __args, out VoiceSettingsRestoreState __state)
+        {
+            __state = null;
+            if (PhotonHybridSetter.IsVoiceClient(__instance))
+            {
+                PhotonHybridSetter.TryPrepareVoiceWssPeer(__instance);
+                PhotonHybridSetter.TryPrepareVoiceWssArgumentsInPlace(__args, out __state);
+                return;
+            }
+            bool wss = ConnectionModeManager.IsEncryptedWss;
+            PhotonHybridSetter.TryApplyArguments(__args, "MAIN ConnectUsingSettings", wss);
+            PhotonHybridSetter.TryApplyClient(__instance, "MAIN ConnectUsingSettings client", wss);
+        }
+
+        /// <summary>
+        /// Runs after ConnectUsingSettings returns or throws, so the voice settings are always put back.
+        /// </summary>
+        public static void Finalizer(VoiceSettingsRestoreState __state)
+        {
+            PhotonHybridSetter.RestoreVoiceSettings(__state);
+        }
+    }
+
     // Guided configuration switch: set the selected transport, intentionally
     // disconnect when the client is in the Title menu, reapply the main peer
     // settings, then reconnect.
