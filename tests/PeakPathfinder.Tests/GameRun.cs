@@ -14,14 +14,14 @@ namespace PeakPathfinder.Tests
 {
     /// <summary>
     /// One start of the game with the plugin, as the example host starts it, in a fresh game folder
-    /// (or an earlier run's, for a restart). The log is what the run printed.
+    /// (or an earlier run's, for a restart), with the mode in the config file where one is given. The log is what the run printed.
     /// </summary>
     internal sealed class GameRun : IDisposable
     {
         private readonly TextWriter console = Console.Out;
         private readonly StringWriter log = new StringWriter();
 
-        public GameRun(string gameServers = "192.0.2.10:5056\n", string badServers = null, string results = null, string folder = null)
+        public GameRun(string gameServers = "192.0.2.10:5056\n", string badServers = null, string results = null, string folder = null, string mode = null)
         {
             Folder = folder ?? Path.Combine(Path.GetTempPath(), "pp-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);
@@ -29,6 +29,11 @@ namespace PeakPathfinder.Tests
                 File.WriteAllText(Path.Combine(DataFolder, "bad_servers.txt"), badServers);
             if (results != null)
                 File.WriteAllText(ResultsPath, results);
+            if (mode != null)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+                File.WriteAllText(ConfigPath, "[Connection]\nMode = " + mode + "\n");
+            }
             string serversFile = Path.Combine(Folder, "game_servers.txt");
             File.WriteAllText(serversFile, gameServers);
 
@@ -45,7 +50,9 @@ namespace PeakPathfinder.Tests
 
         public string ResultsPath => Path.Combine(DataFolder, "udp_server_results.csv");
 
-        public string ConfigText => File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", Plugin.Guid + ".cfg"));
+        public string ConfigPath => Path.Combine(Folder, "BepInEx", "config", Plugin.Guid + ".cfg");
+
+        public string ConfigText => File.ReadAllText(ConfigPath);
 
         public string Log => log.ToString();
 

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace PeakPathfinder.Tests
@@ -6,14 +5,9 @@ namespace PeakPathfinder.Tests
     public class LobbyWindowTests
     {
         [Fact]
-        public void WssLobbyWindowClosesOnceJoinedAndReopensForANewServer()
+        public void WssLobbyWindowClosesOnceJoinedAndReopensForANewServerWithNothingRefusedOrLearned()
         {
-            string folder;
-            using (var first = new GameRun())
-                folder = first.Folder;
-            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", Plugin.Guid + ".cfg"), "[Connection]\nMode = EncryptedWss\n");
-
-            using (var run = new GameRun("192.0.2.10:5056 0.3\n198.51.100.20:5056\n", folder: folder))
+            using (var run = new GameRun("192.0.2.10:5056 0.3\n198.51.100.20:5056\n", badServers: "192.0.2.10\n", mode: "EncryptedWss"))
             {
                 run.Click("Create Game");
                 run.Frames(3);
@@ -28,6 +22,7 @@ namespace PeakPathfinder.Tests
 
                 run.RunUntil(() => run.Scene == "Title");
                 Assert.Equal("", AutoRetryTracker.CurrentGameServerAddress);
+                Assert.False(System.IO.File.Exists(run.ResultsPath));
                 run.Click("OK");
                 run.Frames(2);
                 run.Click("Create Game");

@@ -91,6 +91,32 @@ namespace PeakPathfinder.Tests
         }
 
         [Fact]
+        public void OwnDisconnectOrLeavingTheRoomRecordsNothingAndEndsTheSearch()
+        {
+            using (var run = new GameRun("192.0.2.10:5056\n"))
+            {
+                run.Click("Create Game");
+                run.Frames(2);
+                PhotonNetwork.Disconnect();
+                run.Frames(5);
+                Assert.Equal("", AutoRetryTracker.CurrentGameServerAddress);
+
+                run.Click("OK");
+                run.Frames(2);
+                run.Click("Create Game");
+                run.Frames(2);
+                Assert.Equal(1, AutoRetryTracker.CurrentSearchAttempt);
+                PhotonNetwork.NetworkingClient.LeaveRoom();
+                run.Frames(5);
+
+                Assert.Equal("", AutoRetryTracker.CurrentGameServerAddress);
+                Assert.Equal("Title", run.Scene);
+                Assert.False(File.Exists(run.ResultsPath));
+                Assert.DoesNotContain("SIMPLE AUTO-RESTART: pressed", run.Log);
+            }
+        }
+
+        [Fact]
         public void HostOnlyAndPrefix24()
         {
             Assert.Equal("192.0.2.5", AutoRetryTracker.HostOnly(" wss://192.0.2.5:443/path "));

@@ -39,12 +39,7 @@ namespace PeakPathfinder.Tests
         [Fact]
         public void WssModeFromTheConfigMovesTheMainConnectionToWebSocketSecureOn443()
         {
-            string folder;
-            using (var first = new GameRun())
-                folder = first.Folder;
-            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", Plugin.Guid + ".cfg"), "[Connection]\nMode = EncryptedWss\n");
-
-            using (var run = new GameRun(folder: folder))
+            using (var run = new GameRun(mode: "EncryptedWss"))
             {
                 var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
                 Assert.Equal(ConnectionProtocol.WebSocketSecure, settings.Protocol);
