@@ -81,16 +81,9 @@ namespace PeakPathfinder
                 return;
             }
 
-            try
-            {
-                foreach (MethodBase target in targets)
-                    harmony.Patch(target, PatchMethod(patchClass, "Prefix"), PatchMethod(patchClass, "Postfix"), null, PatchMethod(patchClass, "Finalizer"));
-                Log.LogInfo("Patched " + typeName + "." + methodName + " (" + targets.Count + " method(s)) with " + patchClass.Name + ".");
-            }
-            catch (Exception ex)
-            {
-                Log.LogWarning("Could not patch " + typeName + "." + methodName + ": " + ex.Message);
-            }
+            foreach (MethodBase target in targets)
+                harmony.Patch(target, PatchMethod(patchClass, "Prefix"), PatchMethod(patchClass, "Postfix"), null, PatchMethod(patchClass, "Finalizer"));
+            Log.LogInfo("Patched " + typeName + "." + methodName + " (" + targets.Count + " method(s)) with " + patchClass.Name + ".");
         }
 
         private static HarmonyMethod PatchMethod(Type patchClass, string name)
