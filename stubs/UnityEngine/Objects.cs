@@ -106,11 +106,6 @@ namespace UnityEngine
             return components.Find(type.IsInstanceOfType);
         }
 
-        public T GetComponent<T>() where T : Component
-        {
-            return (T)GetComponent(typeof(T));
-        }
-
         public Component[] GetComponents(Type type)
         {
             return components.FindAll(type.IsInstanceOfType).ToArray();
