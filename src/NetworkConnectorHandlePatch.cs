@@ -277,6 +277,8 @@ namespace PeakPathfinder
                 string state = PhotonHybridSetter.ReadStaticStringMember("Photon.Pun.PhotonNetwork", "NetworkClientState");
                 if (!disconnectIssued)
                 {
+                    // The timeouts count from here, the first call in Title.
+                    switchStartedUtc = System.DateTime.UtcNow;
                     // If Photon is already disconnected, no Disconnect is sent. The same call goes
                     // straight on to the reconnect step.
                     if (IsDisconnectedState(state))
@@ -309,9 +311,9 @@ namespace PeakPathfinder
                 {
                     if (!IsDisconnectedState(state))
                     {
-                        // Both timeouts count from SelectMode, not from reaching Title. For
-                        // example, 8.5 s after the switch began, a client still connected fails
-                        // here.
+                        // Both timeouts count from the disconnect step in Title, not from
+                        // SelectMode. For example, 8.5 s after that step, a client still
+                        // connected fails here.
                         if ((System.DateTime.UtcNow - switchStartedUtc).TotalSeconds > 8.0)
                         {
                             FailSwitch("Photon did not reach Disconnected state in time. Restart PEAK to apply the selected mode.");

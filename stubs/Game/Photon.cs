@@ -129,10 +129,13 @@ namespace Photon.Realtime
             return connected;
         }
 
+        /// <summary>
+        /// Disconnecting until the server's acknowledgement, which comes on the second Service.
+        /// </summary>
         public void Disconnect()
         {
             SetState(ClientState.Disconnecting);
-            pending = () => Drop(DisconnectCause.DisconnectByClientLogic);
+            pending = () => pending = () => Drop(DisconnectCause.DisconnectByClientLogic);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System.Linq;
 using ExitGames.Client.Photon;
 using GameStandIn;
 using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 using Xunit;
 using Zorro.UI.Modal;
@@ -60,6 +61,25 @@ namespace PeakPathfinder.Tests
                 run.RunUntil(() => run.Log.Contains("mode switch completed"));
                 Assert.Equal(ConnectionProtocol.Udp, PhotonNetwork.NetworkingClient.LoadBalancingPeer.TransportProtocol);
                 Assert.Equal("ns.example.net:5058", PhotonNetwork.NetworkingClient.LoadBalancingPeer.ServerAddress);
+            }
+        }
+
+        [Fact]
+        public void SwitchSelectedOutsideTitleRunsOnReturnToTitleLaterThanItsTimeout()
+        {
+            using (var run = new GameRun(mode: "EncryptedWss"))
+            {
+                run.Click("Create Game");
+                run.RunUntil(() => run.Scene == "Airport");
+                ConnectionModeManager.SelectMode(MainConnectionMode.UdpSelection);
+                run.RunFor(8.5);
+                Assert.Equal(ClientState.Joined, PhotonNetwork.NetworkClientState);
+
+                PhotonNetwork.NetworkingClient.LeaveRoom();
+                run.RunUntil(() => run.Log.Contains("mode switch completed") || ConnectionModeManager.LastSwitchError.Length > 0);
+                Assert.Equal("", ConnectionModeManager.LastSwitchError);
+                Assert.Equal(ConnectionProtocol.Udp, PhotonNetwork.NetworkingClient.LoadBalancingPeer.TransportProtocol);
+                Assert.False(Modal.IsOpen);
             }
         }
 
