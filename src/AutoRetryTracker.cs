@@ -12,8 +12,8 @@ namespace PeakPathfinder
     /// </summary>
     internal static class AutoRetryTracker
     {
-        private const int MaxSearchAttempts = 31;
-        private const double StabilitySeconds = 60d;
+        internal const int MaxSearchAttempts = 31;
+        internal const double StabilitySeconds = 60d;
         private const string ResultsHeader = "timestamp,result,attempt,destination,prefix,seconds,detail";
         private static readonly string[] ModalConfirmLabels = { "OK", "ОК" };
 

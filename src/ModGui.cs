@@ -371,7 +371,7 @@ namespace PeakPathfinder
             {
                 GUILayout.Label(
                     "Попытка подбора: " + AutoRetryTracker.CurrentSearchAttempt +
-                    " / " + 31,
+                    " / " + AutoRetryTracker.MaxSearchAttempts,
                     wrapLabel);
             }
 
@@ -407,7 +407,7 @@ namespace PeakPathfinder
         private static void DrawUdpLobbyStatus(string address)
         {
             double stabilitySeconds = AutoRetryTracker.CurrentStabilitySeconds;
-            double requiredSeconds = 60d;
+            double requiredSeconds = AutoRetryTracker.StabilitySeconds;
             // Example: 42.3 s of stability shows "42.3 / 60" and a remaining time of ceil(17.7) =
             // 18 s. Past 60 s the shown count stays at 60.0.
             double countedSeconds = Math.Min(requiredSeconds, Math.Max(0d, stabilitySeconds));
