@@ -84,7 +84,7 @@ namespace PeakPathfinder
             {
                 return "";
             }
-            System.Reflection.ParameterInfo[] ps = method == null ? null : method.GetParameters();
+            System.Reflection.ParameterInfo[] parameters = method == null ? null : method.GetParameters();
             for (int i = 0; i < args.Length; i++)
             {
                 string text = args[i] as string;
@@ -92,8 +92,8 @@ namespace PeakPathfinder
                 {
                     continue;
                 }
-                string pn = ps != null && i < ps.Length ? ps[i].Name : "";
-                if (!string.IsNullOrEmpty(pn) && pn.IndexOf("server", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                string parameterName = parameters != null && i < parameters.Length ? parameters[i].Name : "";
+                if (!string.IsNullOrEmpty(parameterName) && parameterName.IndexOf("server", System.StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return text;
                 }

@@ -396,7 +396,7 @@ namespace PeakPathfinder
                 if (tmpTextType == null)
                     return "";
 
-                var method = null as System.Reflection.MethodInfo;
+                System.Reflection.MethodInfo method = null;
                 // GetComponentsInChildren has several overloads, and the loop picks the (Type,
                 // bool) one by its parameter types.
                 foreach (var m in go.GetType().GetMethods(
