@@ -223,7 +223,7 @@ namespace PeakPathfinder
 
         /// <summary>
         /// Choosing the current mode, or calling before Initialize, does nothing. Otherwise every
-        /// step flag is reset and the timeout clock restarts.
+        /// step flag is reset, and Tick restarts the timeout clock in Title.
         /// </summary>
         public static void SelectMode(MainConnectionMode mode)
         {
@@ -239,7 +239,6 @@ namespace PeakPathfinder
             disconnectSuppressionLogged = false;
             modalCloseLogged = false;
             lastSwitchError = string.Empty;
-            switchStartedUtc = System.DateTime.UtcNow;
             Plugin.Log.LogWarning("PEAK Pathfinder: connection mode changed to " + DisplayName + ". Photon will reconnect in the Title menu so the selected transport is active before creating a lobby.");
         }
 
